@@ -37,9 +37,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName;
+        private string sourceName;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
@@ -47,7 +47,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
+            Console.WriteLine("[" + level + ": " + sourceName + "] " + data);
         }
     }
 }
