@@ -34,9 +34,8 @@ namespace Jotunn.Configs
     {
         public string Item;
         public int Amount;
-        public int AmountPerLevel;
 
-        public RequirementConfig(string item, int amount, int amountPerLevel) { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; }
+        public RequirementConfig(string item, int amount) { Item = item; Amount = amount; }
     }
 
     public class ItemConfig
@@ -50,7 +49,7 @@ namespace Jotunn.Configs
 
         public void AddRequirement(string item, int amount, int amountPerLevel)
         {
-            Requirements.Add(new RequirementConfig(item, amount, amountPerLevel));
+            Requirements.Add(new RequirementConfig(item, amount));
         }
     }
 }
