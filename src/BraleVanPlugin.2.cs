@@ -214,7 +214,7 @@ namespace BraleVan
 
             list.Add(new FoodDefinition("Rentabex_OdinsSupper", "MisthareSupreme", "OdinsSupper", "Odin's Supper", "A mythic supper fit for the All-Father and the longest of raids.",
                 105f, 70f, 2400f, 6f, 5, 2f, "piece_cauldron", 1)
-                .Require("HareMeat", 2).Require("Magecap", 2).Require("JotunPuffs", 3).Require("Onion", 2));
+                .Require("HareMeat", 2).Require("MushroomMagecap", 2).Require("MushroomJotunPuffs", 3).Require("Onion", 2));
 
             return list;
         }
